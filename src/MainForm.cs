@@ -689,8 +689,7 @@ public sealed class MainForm : Form, ISkinSurface
         using var dlg = new FolderBrowserDialog
         {
             Description = "Choose the folder that will contain \"BrinoDor\".",
-            UseDescriptionForTitle = true,
-            InitialDirectory = GetBrowseInitialDirectory()
+            SelectedPath = GetBrowseInitialDirectory()
         };
 
         if (dlg.ShowDialog(this) != DialogResult.OK || string.IsNullOrWhiteSpace(dlg.SelectedPath))
@@ -986,10 +985,10 @@ public sealed class MainForm : Form, ISkinSurface
             if (choice != DialogResult.Yes)
                 return;
 
-            // protectExisting keeps local-only files; if the resulting list is empty, only
-            // protected paths differed.
+            // forceFullHash re-hashes every file; protected and local-only files are skipped, so if
+            // the resulting list is empty, only those paths differed.
             var needs = await _patcher.GetFilesNeedingUpdateAsync(manifest, CreateProgress(), ct,
-                protectExisting: true);
+                forceFullHash: true);
 
             if (needs.Count == 0)
             {
@@ -1131,7 +1130,7 @@ public sealed class MainForm : Form, ISkinSurface
             SetStatus($"Server {PublishUtil.Format(publishId)} (local {PublishUtil.Format(local.Version)})");
 
             var needs = await _patcher.GetFilesNeedingUpdateAsync(manifest, CreateProgress(), ct,
-                protectExisting: false);
+                forceFullHash: false);
 
             if (needs.Count == 0)
             {
@@ -1271,7 +1270,9 @@ public sealed class MainForm : Form, ISkinSurface
         var area = parent.WorkingArea;
 
         // Cap the frame at ~94 % of the work area while keeping the artwork's aspect.
-        var dpi = DeviceDpi / 96f;
+        float dpi;
+        using (var screen = Graphics.FromHwnd(IntPtr.Zero))
+            dpi = screen.DpiX / 96f;
         // Worked example at 144 DPI: 1024 × 1.5 = 1536 logical px, then capped by the monitor and
         // floored at 400.
         var logicalWidth = SkinLogicalWidth * dpi;
@@ -1632,7 +1633,7 @@ public sealed class MainForm : Form, ISkinSurface
         ReleaseCapture();
         // Releasing the capture and then sending a caption hit makes Windows run its native move
         // loop, as if the title bar were dragged.
-        SendMessage(Handle, WM_NCLBUTTONDOWN, HTCAPTION, nint.Zero);
+        SendMessage(Handle, WM_NCLBUTTONDOWN, HTCAPTION, IntPtr.Zero);
     }
 
     protected override void OnHandleCreated(EventArgs e)
@@ -1642,11 +1643,13 @@ public sealed class MainForm : Form, ISkinSurface
         ApplySkinSize(center: false);
     }
 
+#if NET
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
         ApplySkinSize(center: false);
     }
+#endif
 
     protected override void Dispose(bool disposing)
     {

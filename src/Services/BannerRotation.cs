@@ -53,7 +53,7 @@ internal static class BannerRotation
             // The repeat fallback applies only when no active key other than Last passes, not
             // merely when none of the queued ones do.
             if (idx < 0 && !activeKeys.Any(k => k != s.Last && available(k)))
-                idx = s.Queue.FindIndex(available); // only one image passes: repeat it
+                idx = s.Queue.FindIndex(available.Invoke); // only one image passes: repeat it
             if (idx < 0) { s.Queue.Clear(); continue; } // nothing usable queued: reshuffle and retry
             string key = s.Queue[idx];
             s.Queue.RemoveAt(idx);

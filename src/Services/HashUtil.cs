@@ -9,7 +9,7 @@ internal static class HashUtil
 {
     public static async Task<string> Sha256FileAsync(string path, CancellationToken ct = default)
     {
-        await using var fs = File.OpenRead(path);
+        using var fs = File.OpenRead(path);
         byte[] hash = await SHA256.HashDataAsync(fs, ct);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }

@@ -242,8 +242,8 @@ internal sealed class PatchService
                 {
                     response.EnsureSuccessStatusCode();
                     var expected = response.Content.Headers.ContentLength ?? downloadExpected;
-                    await using var remote = await response.Content.ReadAsStreamAsync(ct);
-                    await using var local = File.Create(wirePath);
+                    using var remote = await response.Content.ReadAsStreamAsync(ct);
+                    using var local = File.Create(wirePath);
 
                     var buffer = new byte[81920];
                     long written = 0;
@@ -363,12 +363,11 @@ internal sealed class PatchService
         string outputPath,
         CancellationToken ct)
     {
-        await using var input = File.OpenRead(compressedPath);
-        await using var output = File.Create(outputPath);
+        using var input = File.OpenRead(compressedPath);
+        using var output = File.Create(outputPath);
         await using var zstd = new ZstdSharp.DecompressionStream(
             input,
-            disposeInner: true,
-            allowConcurrentUse: true);
+            leaveOpen: false);
         await zstd.CopyToAsync(output, ct);
         await output.FlushAsync(ct);
     }

@@ -91,8 +91,8 @@ internal sealed class SelfUpdateService
         {
             response.EnsureSuccessStatusCode();
             var expected = response.Content.Headers.ContentLength ?? downloadExpected;
-            await using var remote = await response.Content.ReadAsStreamAsync(ct);
-            await using var local = File.Create(wirePath);
+            using var remote = await response.Content.ReadAsStreamAsync(ct);
+            using var local = File.Create(wirePath);
 
             var buffer = new byte[81_920];
             long written = 0;
@@ -117,8 +117,8 @@ internal sealed class SelfUpdateService
             }
 
             progress?.Report(new PatchProgress("Decompressing launcher", 1, 1, 0L, 1L));
-            await using (var input = File.OpenRead(wirePath))
-            await using (var output = File.Create(newExePath))
+            using (var input = File.OpenRead(wirePath))
+            using (var output = File.Create(newExePath))
             {
                 await using var decompressor = new DecompressionStream(input);
                 await decompressor.CopyToAsync(output, ct);
