@@ -17,6 +17,7 @@ public class BannerTests : InstallTest
         for (int i = 1; i < shown.Count; i++) Assert.NotEqual(shown[i - 1], shown[i]);
         for (int cycle = 0; cycle < shown.Count; cycle += 3)
             Assert.Equal(Keys, shown.Skip(cycle).Take(3).OrderBy(k => k));
+        Assert.Equal("b", BannerRotation.Next(new BannerRotationState { Queue = { "a", "b" }, Last = "a" }, new[] { "a", "b" }, _ => true, rng));
     }
 
     [Fact]

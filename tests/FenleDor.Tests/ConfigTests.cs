@@ -14,6 +14,7 @@ public class ConfigTests : InstallTest
         Config.EnableRazor = true;
         Config.SaveLauncherConfig();
         // MainForm loads again after Program.Main applied the command line.
+        Config.InstallRoot = Path.Combine(Temp, "This run");
         Config.LoadLauncherConfig();
 
         var saved = JsonSerializer.Deserialize<LauncherConfig>(
@@ -21,7 +22,7 @@ public class ConfigTests : InstallTest
         Assert.Equal(Path.Combine(Temp, "Chosen"), saved.InstallRoot);
         Assert.True(saved.EnableRazor);
         Assert.Null(saved.UpdateBaseUrl);
-        Assert.Equal(Path.Combine(Temp, "Chosen"), Config.InstallRoot);
+        Assert.Equal(Path.Combine(Temp, "This run"), Config.InstallRoot);
         Assert.Equal("http://127.0.0.1:1/this-run-only/", Config.UpdateBaseUrl);
     }
 

@@ -37,6 +37,7 @@ public class RulesTests : InstallTest
         Assert.Equal("1.2.3", VersionUtil.Format(new Version(1, 2, 3)));
         Assert.Equal("1.2", VersionUtil.Format(new Version(1, 2)));
         Assert.Equal("1.2.3.4", VersionUtil.Format(new Version(1, 2, 3, 4)));
+        Assert.Equal("1.0.0", VersionUtil.Format(new Version(1, 0, 0, 0)));
     }
 
     [Fact]

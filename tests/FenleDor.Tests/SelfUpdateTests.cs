@@ -11,7 +11,7 @@ public class SelfUpdateTests : InstallTest
     {
         Assert.Equal("1.0.0", SelfUpdateService.CurrentVersion);
         bool Offered(string? version, string? url) => SelfUpdateService.IsLauncherUpdateAvailable(
-            new UpdateManifest { Launcher = new LauncherUpdateInfo { Version = version, Url = url } });
+            new UpdateManifest { Launcher = new LauncherUpdateInfo { Version = version, Url = url, Sha256 = "ab" } });
         Assert.True(Offered("1.0.1", "FenleDor.exe"));
         Assert.False(Offered("1.0.0", "FenleDor.exe"));
         Assert.False(Offered("1.0.1", null));
