@@ -80,6 +80,7 @@ public sealed class MainForm : Form, ISkinSurface
     private const int WS_MINIMIZEBOX = 0x00020000;
     private const int WS_SYSMENU = 0x00080000;
     private const int CS_DROPSHADOW = 0x00020000;
+    private Point? _dragOffset;
     // Labels placed above each progress bar.
     private static readonly (string Text, float X, float Baseline)[] ProgressCaptions =
     [
@@ -118,6 +119,7 @@ public sealed class MainForm : Form, ISkinSurface
 
         _statusLabel = new SkinLabel { Text = "Ready.", Uppercase = true, ForeColor = SkinTheme.Text };
         _statusLabel.MouseDown += (_, e) => BeginWindowDrag(e);
+        _statusLabel.MouseMove += (_, _) => DragWindow();
         _statusLabel.TextChanged += (_, _) => _toolTip.SetToolTip(_statusLabel, _statusLabel.Text);
 
         _pathLabel = new LinkLabel
@@ -1630,10 +1632,33 @@ public sealed class MainForm : Form, ISkinSurface
         if (e.Button != MouseButtons.Left || WindowState != FormWindowState.Normal)
             return;
 
-        ReleaseCapture();
-        // Releasing the capture and then sending a caption hit makes Windows run its native move
-        // loop, as if the title bar were dragged.
-        SendMessage(Handle, WM_NCLBUTTONDOWN, HTCAPTION, IntPtr.Zero);
+        try
+        {
+            ReleaseCapture();
+            // Releasing the capture and then sending a caption hit makes Windows run its native move
+            // loop, as if the title bar were dragged.
+            SendMessage(Handle, WM_NCLBUTTONDOWN, HTCAPTION, IntPtr.Zero);
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            // No user32 (Mono): the window follows the pointer until the button is released.
+            _dragOffset = new Point(Cursor.Position.X - Left, Cursor.Position.Y - Top);
+        }
+    }
+
+    /// <summary>One step of the pointer-following drag that BeginWindowDrag starts without user32.</summary>
+    private void DragWindow()
+    {
+        if (_dragOffset is { } offset && MouseButtons == MouseButtons.Left)
+            Location = new Point(Cursor.Position.X - offset.X, Cursor.Position.Y - offset.Y);
+        else
+            _dragOffset = null;
+    }
+
+    protected override void OnMouseMove(MouseEventArgs e)
+    {
+        base.OnMouseMove(e);
+        DragWindow();
     }
 
     protected override void OnHandleCreated(EventArgs e)
