@@ -11,22 +11,33 @@ public class PatchServiceTests : InstallTest
 
     private static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
 
-    [Fact]
-    public async Task UpdatePicksMissingWrongSizeAndWrongHashAndSkipsProtectedAndLocalFiles()
+    /// <summary>Serves five files and lays the install out so that they are OK, missing, of the wrong
+    /// size, of the wrong hash and a protected profile, in that order.</summary>
+    private List<ManifestFile> MixedInstall()
     {
-        var ok = Publish("Client", "ok.dll", Bytes("same"));
-        var missing = Publish("Client", "missing.dll", Bytes("new"));
-        var size = Publish("Source", "size.mul", Bytes("longer content"));
-        var hash = Publish("Source", "hash.mul", Bytes("abcd"));
-        var profile = Publish("Client", "Data/Profiles/me.json", Bytes("{}"));
-        var settings = Publish("Client", "settings.json", Bytes("{}"));
+        var files = new List<ManifestFile>
+        {
+            Publish("Client", "ok.dll", Bytes("same")),
+            Publish("Client", "missing.dll", Bytes("new")),
+            Publish("Source", "size.mul", Bytes("longer content")),
+            Publish("Source", "hash.mul", Bytes("abcd")),
+            Publish("Client", "Data/Profiles/me.json", Bytes("{}"))
+        };
         Write(Path.Combine(Config.ClientRoot, "ok.dll"), Bytes("same"));
         Write(Path.Combine(Config.SourceRoot, "size.mul"), Bytes("short"));
         Write(Path.Combine(Config.SourceRoot, "hash.mul"), Bytes("abce"));
-        var manifest = new UpdateManifest { Files = { ok, missing, size, hash, profile, settings } };
+        return files;
+    }
+
+    [Fact]
+    public async Task UpdatePicksMissingWrongSizeAndWrongHashAndSkipsProtectedAndLocalFiles()
+    {
+        var files = MixedInstall();
+        var settings = Publish("Client", "settings.json", Bytes("{}"));
+        var manifest = new UpdateManifest { Files = files.Append(settings).ToList() };
 
         var needs = await _patcher.GetFilesNeedingUpdateAsync(manifest, null, default);
-        Assert.Equal(new[] { missing, size, hash, settings }, needs);
+        Assert.Equal(new[] { files[1], files[2], files[3], settings }, needs);
 
         Write(Path.Combine(Config.ClientRoot, "settings.json"), Bytes("{\"local\":1}"));
         manifest.Files = new List<ManifestFile> { settings };
@@ -71,17 +82,8 @@ public class PatchServiceTests : InstallTest
     [Fact]
     public async Task VerifyCountsOkMissingMismatchAndProtected()
     {
-        var ok = Publish("Client", "ok.dll", Bytes("same"));
-        var missing = Publish("Client", "gone.dll", Bytes("x"));
-        var size = Publish("Source", "size.mul", Bytes("longer"));
-        var hash = Publish("Source", "hash.mul", Bytes("abcd"));
-        var profile = Publish("Client", "Data/Profiles/me.json", Bytes("{}"));
-        Write(Path.Combine(Config.ClientRoot, "ok.dll"), Bytes("same"));
-        Write(Path.Combine(Config.SourceRoot, "size.mul"), Bytes("short"));
-        Write(Path.Combine(Config.SourceRoot, "hash.mul"), Bytes("abce"));
-
         var result = await _patcher.VerifyInstallationAsync(
-            new UpdateManifest { Files = { ok, missing, size, hash, profile } }, null, default);
+            new UpdateManifest { Files = MixedInstall() }, null, default);
 
         Assert.Equal((1, 1, 2, 1), (result.Ok, result.Missing, result.Mismatch, result.SkippedProtected));
         Assert.False(result.IsHealthy);
