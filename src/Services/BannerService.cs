@@ -90,9 +90,10 @@ internal sealed class BannerService
         await DownloadToCacheAsync(entry, ct) ? LoadImage(entry) : null;
 
     /// <summary>The next cached banner of the rotation, or null when none is cached.</summary>
-    public BannerPick? PickNext()
+    public BannerPick? PickNext() => PickNext(LoadState());
+
+    private BannerPick? PickNext(CacheState state)
     {
-        var state = LoadState();
         var key = BannerRotation.Next(state.Rotation, state.Active.Select(b => b.Key).ToList(),
             k => state.Active.Any(b => b.Key == k && IsCached(b)), _rng);
         SaveState(state);
@@ -107,7 +108,7 @@ internal sealed class BannerService
         var state = LoadState();
         var forced = state.Active.FirstOrDefault(b => b.Key == state.ForcedKey);
         var image = forced is not null && IsCached(forced) ? LoadImage(forced) : null;
-        return image is null ? PickNext() : new BannerPick(forced!.Key, image, true);
+        return image is null ? PickNext(state) : new BannerPick(forced!.Key, image, true);
     }
 
     private static string CachePath(ManifestBanner entry) =>
