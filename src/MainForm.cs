@@ -1686,13 +1686,16 @@ public sealed class MainForm : Form, ISkinSurface
             foreach (var captionPath in _captionPaths) captionPath.Dispose();
             _captionPaths.Clear();
             _skinBackground = null;
-            foreach (var f in _skinFonts)
-                f.Dispose();
-            _skinFonts.Clear();
             _toolTip.Dispose();
         }
 
         base.Dispose(disposing);
+        if (disposing)
+        {
+            foreach (var f in _skinFonts)
+                f.Dispose();
+            _skinFonts.Clear();
+        }
     }
 
     /// <summary>Show the startup banner picked from the local cache.</summary>

@@ -60,6 +60,16 @@ public class MainFormTests : InstallTest
     }
 
     [Fact]
+    public void DisposingAfterADialogDoesNotThrow() => Assert.True(UiThread.Run(() =>
+    {
+        var form = new MainForm();
+        form.Show();
+        using var dialog = new Form { Owner = form };
+        form.Dispose();
+        return form.IsDisposed;
+    }));
+
+    [Fact]
     public void RelocateMovesBothTreesAndRefusesAnOccupiedDestination()
     {
         var move = typeof(MainForm).GetMethod("MoveInstallation", BindingFlags.NonPublic | BindingFlags.Static)!;
