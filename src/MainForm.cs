@@ -325,8 +325,10 @@ public sealed class MainForm : Form, ISkinSurface
             }
             else
             {
-                _pathLabel.Text = PathHintUpToDate;
-                _pathLabel.ForeColor = CurrentVersionColor;
+                // Until a check has found the install current, the plain location hint shows.
+                var upToDate = _primaryMode == PrimaryMode.UpToDate;
+                _pathLabel.Text = upToDate ? PathHintUpToDate : PathHintRecommended;
+                _pathLabel.ForeColor = upToDate ? CurrentVersionColor : SkinTheme.Text;
             }
             return;
         }
@@ -460,7 +462,8 @@ public sealed class MainForm : Form, ISkinSurface
         }
         catch (OperationCanceledException)
         {
-            // suppress
+            // The cancelling operation reports its own result; the button offers a new check.
+            _primaryMode = IsInstalled() ? PrimaryMode.CheckFailed : PrimaryMode.Install;
         }
         catch (Exception ex)
         {

@@ -210,7 +210,7 @@ internal sealed class PatchService
             index++;
 
             var localPath = GetLocalPath(file);
-            var url = ResolveFileUrl(file);
+            var url = ResolveFileUrl(file, manifest);
             var dir = Path.GetDirectoryName(localPath);
             if (!string.IsNullOrEmpty(dir))
             {
@@ -408,12 +408,12 @@ internal sealed class PatchService
         return full;
     }
 
-    public string ResolveFileUrl(ManifestFile file)
+    public string ResolveFileUrl(ManifestFile file, UpdateManifest manifest)
     {
         if (string.IsNullOrWhiteSpace(file.Url))
         {
             var rel = file.Path.Replace('\\', '/');
-            if (string.Equals(file.Encoding, "zstd", StringComparison.OrdinalIgnoreCase)
+            if (IsZstdEncoded(file, manifest)
                 && !rel.EndsWith(".zst", StringComparison.OrdinalIgnoreCase))
             {
                 rel += ".zst";

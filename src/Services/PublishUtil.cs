@@ -63,6 +63,7 @@ internal static class PublishUtil
         var l = NormalizeId(local);
 
         if (l == "0") return r != "0";
+        if (r == "0") return false;
 
         var remoteInt = IsPureInteger(r, out var rNum);
         var localInt = IsPureInteger(l, out var lNum);

@@ -185,6 +185,7 @@ internal sealed class SelfUpdateService
         var script = new[]
         {
             "@echo off",
+            "chcp 65001 >nul",
             "setlocal",
             $"set \"PID={pid}\"",
             $"set \"NEW={EscapeForBatch(newExePath)}\"",

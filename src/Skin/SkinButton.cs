@@ -60,10 +60,10 @@ internal sealed class SkinButton : SkinControl
 
     public SkinButton()
     {
-        // AllPaintingInWmPaint is turned off, so the background is still erased in its own step
-        // before OnPaint blits the bitmap over the whole client area.
+        // AllPaintingInWmPaint keeps the background in the buffered paint, so there is no separate
+        // erase before OnPaint blits the bitmap over the whole client area.
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
-        SetStyle(ControlStyles.AllPaintingInWmPaint, false);
+        SetStyle(ControlStyles.AllPaintingInWmPaint, true);
         Cursor = Cursors.Hand;
         TabStop = true;
     }

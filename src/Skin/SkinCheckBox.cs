@@ -26,7 +26,7 @@ internal sealed class SkinCheckBox : SkinControl
     public SkinCheckBox()
     {
         SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint, true);
-        SetStyle(ControlStyles.AllPaintingInWmPaint, false);
+        SetStyle(ControlStyles.AllPaintingInWmPaint, true);
         Cursor = Cursors.Hand;
         TabStop = true;
     }

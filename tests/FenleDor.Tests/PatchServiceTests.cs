@@ -64,6 +64,12 @@ public class PatchServiceTests : InstallTest
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(Config.SourceRoot, "tiledata.mul")));
         Assert.Equal("12", _patcher.LoadLocalState().Version);
         Assert.Empty(Directory.GetFiles(Config.SourceRoot, "*.download*"));
+
+        // A file without its own encoding takes the manifest's, for its URL too.
+        Server.Files["files/source/art.mul.zst"] = packed;
+        var art = new ManifestFile { Root = "Source", Path = "art.mul", Size = data.Length, Sha256 = Sha(data) };
+        await _patcher.DownloadAndApplyAsync(new UpdateManifest { Encoding = "zstd" }, new() { art }, null, default);
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(Config.SourceRoot, "art.mul")));
     }
 
     [Fact]

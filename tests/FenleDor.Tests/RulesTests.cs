@@ -25,6 +25,7 @@ public class RulesTests : InstallTest
         Assert.False(PublishUtil.IsRemoteNewer("2026.5.20", "2026.5.20"));
         Assert.True(PublishUtil.IsRemoteNewer("1", "0"));
         Assert.False(PublishUtil.IsRemoteNewer("0", "0"));
+        Assert.False(PublishUtil.IsRemoteNewer("0", "2026.5.20"));
     }
 
     [Fact]
