@@ -62,6 +62,7 @@ public class MainFormTests : InstallTest
     [Fact]
     public void DisposingAfterADialogDoesNotThrow() => Assert.True(UiThread.Run(() =>
     {
+        Server.Dispose(); // the startup check finds no server, so no request is in flight at the end
         var form = new MainForm();
         form.Show();
         using var dialog = new Form { Owner = form };
