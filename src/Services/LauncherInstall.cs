@@ -6,7 +6,7 @@ namespace FenleDor.Services;
 
 /// <summary>
 /// Keeps the launcher runnable from a fixed path instead of inside a
-/// launcher update folder or a one-click bootstrap temp dir (0.124.0).
+/// launcher update folder or a one-click bootstrap temp dir.
 /// </summary>
 internal static class LauncherInstall
 {
@@ -21,7 +21,7 @@ internal static class LauncherInstall
     public static bool TryRelaunchFromAppData(string[] args)
     {
         // IDE / dotnet run / Rider Run: keep one process. Migration is only for
-        // published single-file builds (bootstrap or Update launcher.exe) (0.124.0).
+        // published single-file builds (bootstrap or Update launcher.exe).
         if (System.Diagnostics.Debugger.IsAttached || !IsPublishedSingleFile())
             return false;
 
@@ -79,7 +79,7 @@ internal static class LauncherInstall
 
     /// <summary>
     /// Creates `BrinoDor.lnk` on the current user's Desktop and in their Start
-    /// menu Programs folder. Targets the fixed AppData EXE (0.124.0).
+    /// menu Programs folder. Targets the fixed AppData EXE.
     /// </summary>
     public static IReadOnlyList<string> CreateUserShortcuts()
     {
@@ -159,7 +159,7 @@ internal static class LauncherInstall
 
     /// <summary>
     /// Single-file publishes have an empty executing-assembly path; debugger/dev
-    /// builds resolve a real .dll/.exe under the output folder (0.124.0).
+    /// builds resolve a real .dll/.exe under the output folder.
     /// </summary>
     private static bool IsPublishedSingleFile()
     {

@@ -1,6 +1,6 @@
 namespace FenleDor.Services;
 
-/// <summary>Append-only plain-text log at <see cref="Config.LogPath"/> (0.123.0).</summary>
+/// <summary>Append-only plain-text log at <see cref="Config.LogPath"/>.</summary>
 internal static class Logger
 {
     private static readonly object Gate = new();
