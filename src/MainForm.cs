@@ -70,7 +70,7 @@ public sealed class MainForm : Form, ISkinSurface
     private string? _contentStatusHeadline;
 
     // --- skin state ---
-    private float _k = 0.6432161f;
+    private float _scale = 0.6432161f;
     private Bitmap? _skinBackground;
     private Rectangle _pathFrame;
     private readonly List<Font> _skinFonts = [];
@@ -1315,10 +1315,10 @@ public sealed class MainForm : Form, ISkinSurface
 
     /// <summary>Scale a design-space rectangle (1182-px-tall frame) into skin pixels.</summary>
     private Rectangle R(int x, int y, int w, int h) => Rectangle.FromLTRB(
-        (int)Math.Round(x * _k),
-        (int)Math.Round(y * _k),
-        (int)Math.Round((x + w) * _k),
-        (int)Math.Round((y + h) * _k));
+        (int)Math.Round(x * _scale),
+        (int)Math.Round(y * _scale),
+        (int)Math.Round((x + w) * _scale),
+        (int)Math.Round((y + h) * _scale));
 
     /// <summary>Vectorize the progress-bar captions so they can be filled with a gold vertical gradient.</summary>
     private void BuildProgressCaptions()
@@ -1340,9 +1340,9 @@ public sealed class MainForm : Form, ISkinSurface
                     StringFormat.GenericTypographic);
                 // Clamped to 1 so an empty glyph bounds cannot cause a division by zero.
                 var capHeight = Math.Max(1f, cap.GetBounds().Height);
-                // The em size is solved so a 100-px "H" scales to CaptionCapHeight × _k. For
-                // example, a 70-px cap at _k 0.643 gives 17 × 0.643 / 70 × 100 ≈ 15.6 px.
-                em = CaptionCapHeight * _k / capHeight * 100f;
+                // The em size is solved so a 100-px "H" scales to CaptionCapHeight × _scale. For
+                // example, a 70-px cap at _scale 0.643 gives 17 × 0.643 / 70 × 100 ≈ 15.6 px.
+                em = CaptionCapHeight * _scale / capHeight * 100f;
             }
 
             using var font = new Font(family, em, FontStyle.Bold, GraphicsUnit.Pixel);
@@ -1377,7 +1377,7 @@ public sealed class MainForm : Form, ISkinSurface
                 // Reference span in design px minus the natural width, per gap. If the natural
                 // width is 140 px and the target is 245 × 0.643 ≈ 157.6 px, 15 gaps give about
                 // 1.17 px each.
-                tracking = (CaptionReferenceWidth * _k - refPath.GetBounds().Width) / n;
+                tracking = (CaptionReferenceWidth * _scale - refPath.GetBounds().Width) / n;
                 tracking = Math.Clamp(tracking, 0f, em * 0.35f); // never < 0, never wider than 0.35 em
             }
 
@@ -1388,7 +1388,7 @@ public sealed class MainForm : Form, ISkinSurface
                 using var shift = new Drawing2D.Matrix();
                 // Moves the path so its left edge sits at X and its bottom at the baseline, both
                 // scaled into skin pixels.
-                shift.Translate(x * _k - b.Left, baseline * _k - b.Bottom);
+                shift.Translate(x * _scale - b.Left, baseline * _scale - b.Bottom);
                 path.Transform(shift);
                 _captionPaths.Add(path);
             }
@@ -1409,7 +1409,7 @@ public sealed class MainForm : Form, ISkinSurface
         g.PixelOffsetMode = Drawing2D.PixelOffsetMode.HighQuality;
         // The shadow offset is at least 1 px so it stays visible at small scales; it falls half as
         // far horizontally as vertically.
-        var offset = Math.Max(1f, 1.6f * _k);
+        var offset = Math.Max(1f, 1.6f * _scale);
         foreach (var captionPath in _captionPaths)
         {
             var b = captionPath.GetBounds();
@@ -1455,15 +1455,15 @@ public sealed class MainForm : Form, ISkinSurface
         if (!_skinReady || ClientSize.Width < 100 || WindowState == FormWindowState.Minimized)
             return;
 
-        // _k maps design pixels to client pixels. At a 1024-px-wide client, 1024 / 1592 gives
+        // _scale maps design pixels to client pixels. At a 1024-px-wide client, 1024 / 1592 gives
         // 0.6432, the field's starting value.
         var newScale = ClientSize.Width / (float)SkinDesignWidth;
         // Re-render only when the scale or client size actually changed; a plain re-layout keeps
         // the existing bitmap, fonts and caption paths.
         var rescale = _skinBackground is null
                       || _skinBackground.Size != ClientSize
-                      || Math.Abs(newScale - _k) > 0.0001f;
-        _k = newScale;
+                      || Math.Abs(newScale - _scale) > 0.0001f;
+        _scale = newScale;
 
         SuspendLayout();
 
@@ -1484,15 +1484,15 @@ public sealed class MainForm : Form, ISkinSurface
             // no control ever holds a disposed font.
             var oldFonts = _skinFonts.ToArray();
             _skinFonts.Clear();
-            _statusLabel.Font = SkinFont(SkinTheme.Serif(24f * _k)); // pre-scaled: keep control AutoScaleMode=None
-            _rulesLabel.Font = SkinFont(SkinTheme.Serif(20f * _k));
-            _pathLabel.Font = SkinFont(SkinTheme.Serif(19f * _k));
-            _installPathBox.Font = SkinFont(SkinTheme.Mono(18f * _k));
-            _primaryButton.Font = SkinFont(SkinTheme.Serif(23f * _k, FontStyle.Bold));
-            var barFont = SkinFont(SkinTheme.Serif(22f * _k)); // pre-scaled: keep bar controls AutoScaleMode=None
+            _statusLabel.Font = SkinFont(SkinTheme.Serif(24f * _scale)); // pre-scaled: keep control AutoScaleMode=None
+            _rulesLabel.Font = SkinFont(SkinTheme.Serif(20f * _scale));
+            _pathLabel.Font = SkinFont(SkinTheme.Serif(19f * _scale));
+            _installPathBox.Font = SkinFont(SkinTheme.Mono(18f * _scale));
+            _primaryButton.Font = SkinFont(SkinTheme.Serif(23f * _scale, FontStyle.Bold));
+            var barFont = SkinFont(SkinTheme.Serif(22f * _scale)); // pre-scaled: keep bar controls AutoScaleMode=None
             _fileProgress.Font = barFont;
             _byteProgress.Font = barFont;
-            _logBox.SetScale(_k);
+            _logBox.SetScale(_scale);
             BuildProgressCaptions();
             foreach (var f in oldFonts)
                 f.Dispose();
@@ -1528,7 +1528,7 @@ public sealed class MainForm : Form, ISkinSurface
         var rightEnd = _primaryButton.Visible ? 1168 : 1496;
         _pathFrame = R(746, 986, rightEnd - 746, 52);
         // The inset is at least 4 px so the text does not touch the frame at small scales.
-        var inset = Math.Max(4, (int)Math.Round(12f * _k));
+        var inset = Math.Max(4, (int)Math.Round(12f * _scale));
         var boxHeight = _installPathBox.PreferredHeight;
         _installPathBox.SetBounds(
             _pathFrame.Left + inset,
@@ -1621,8 +1621,8 @@ public sealed class MainForm : Form, ISkinSurface
         base.OnMouseDown(e);
         // Same limits as HeaderBottom and StatusTop, scaled into client pixels; only the header
         // and status strips start a drag.
-        var titleBottom = 172 * _k;
-        var wireframeTop = 1086 * _k;
+        var titleBottom = 172 * _scale;
+        var wireframeTop = 1086 * _scale;
         if (e.Y < titleBottom || e.Y > wireframeTop)
             BeginWindowDrag(e);
     }
@@ -1856,13 +1856,13 @@ public sealed class MainForm : Form, ISkinSurface
         if (background is null || _customBanner is null)
             return;
 
-        var left = (int)Math.Round(BannerRect.Left * _k);
-        var top = (int)Math.Round(BannerRect.Top * _k);
+        var left = (int)Math.Round(BannerRect.Left * _scale);
+        var top = (int)Math.Round(BannerRect.Top * _scale);
         var holder = Rectangle.FromLTRB(
             left,
             top,
-            (int)Math.Round(BannerRect.Right * _k),
-            (int)Math.Round(BannerRect.Bottom * _k));
+            (int)Math.Round(BannerRect.Right * _scale),
+            (int)Math.Round(BannerRect.Bottom * _scale));
         // At very small scales the window can round to nothing, and then nothing is drawn.
         if (holder.Width <= 0 || holder.Height <= 0) return;
 

@@ -22,7 +22,7 @@ internal sealed class NotesView : SkinControl
     /// Index of the first wrapped row shown, kept within 0..MaxTop.
     /// </summary>
     private int _top;
-    private float _k = 1f;
+    private float _scale = 1f;
     private float _charW = 8f;    // one monospace glyph's width at the current font
     private int _lineH = 16;      // one wrapped row's height
     private int _cols = 80;       // characters that fit the text rect per row
@@ -64,13 +64,13 @@ internal sealed class NotesView : SkinControl
 
     /// <summary>Refit to the shell's scale: the font, the column width and the row
     /// height follow, and the text re-wraps.</summary>
-    public void SetScale(float k)
+    public void SetScale(float scale)
     {
-        _k = k;
+        _scale = scale;
         var old = _ownFont;
         // A new font is created before the old one is disposed, so Font never refers to a disposed
         // object.
-        _ownFont = SkinTheme.Mono(19f * k);
+        _ownFont = SkinTheme.Mono(19f * scale);
         Font = _ownFont;
         old?.Dispose();
         // Width averaged over twenty glyphs to smooth rounding; for example a 160-pixel run gives
@@ -163,25 +163,25 @@ internal sealed class NotesView : SkinControl
     {
         // All sizes are design pixels times the scale; at scale 1 the strip is 35 wide, caps 40
         // and 44 tall.
-        int w = Math.Max(10, (int)Math.Round(35f * _k));
+        int w = Math.Max(10, (int)Math.Round(35f * _scale));
         int sbL = base.Width - w;
-        int btnTop = (int)Math.Round(40f * _k);
-        int btnBot = (int)Math.Round(44f * _k);
+        int btnTop = (int)Math.Round(40f * _scale);
+        int btnBot = (int)Math.Round(44f * _scale);
         _sbUp = new Rectangle(sbL, 0, w, btnTop);
         _sbDown = new Rectangle(sbL, base.Height - btnBot, w, btnBot);
         // Track height is never negative even when the caps overlap on a very short control.
         _sbTrack = Rectangle.FromLTRB(sbL, _sbUp.Bottom, sbL + w, Math.Max(_sbUp.Bottom, _sbDown.Top));
-        int pad = (int)Math.Round(30f * _k);
-        int padT = (int)Math.Round(20f * _k);
-        int padBot = (int)Math.Round(16f * _k);
-        int padEnd = (int)Math.Round(14f * _k);
+        int pad = (int)Math.Round(30f * _scale);
+        int padT = (int)Math.Round(20f * _scale);
+        int padBot = (int)Math.Round(16f * _scale);
+        int padEnd = (int)Math.Round(14f * _scale);
         _textRect = Rectangle.FromLTRB(pad, padT, Math.Max(pad + 10, sbL - padBot),
             Math.Max(padT + 10, base.Height - padEnd));
         // Columns derive from the text rect, so any resize or rescale can change wrapping.
         _cols = Math.Max(10, (int)(_textRect.Width / _charW));
-        int thumbW = (int)Math.Round(28f * _k);
+        int thumbW = (int)Math.Round(28f * _scale);
         // Thumb is fixed-height rather than proportional, shrunk only when the track is shorter.
-        int thumbH = Math.Min((int)Math.Round(63f * _k), Math.Max(8, _sbTrack.Height));
+        int thumbH = Math.Min((int)Math.Round(63f * _scale), Math.Max(8, _sbTrack.Height));
         int thumbX = sbL + (w - thumbW) / 2;
         int span = Math.Max(0, _sbTrack.Height - thumbH);
         // Thumb position is linear in _top; with span 100 and _top at half of MaxTop it sits 50
