@@ -1621,9 +1621,9 @@ public sealed class MainForm : Form, ISkinSurface
         base.OnMouseDown(e);
         // Same limits as HeaderBottom and StatusTop, scaled into client pixels; only the header
         // and status strips start a drag.
-        var titleBottom = 172 * _scale;
-        var wireframeTop = 1086 * _scale;
-        if (e.Y < titleBottom || e.Y > wireframeTop)
+        var headerBottom = HeaderBottom * _scale;
+        var statusTop = StatusTop * _scale;
+        if (e.Y < headerBottom || e.Y > statusTop)
             BeginWindowDrag(e);
     }
 
