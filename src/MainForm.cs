@@ -1269,10 +1269,10 @@ public sealed class MainForm : Form, ISkinSurface
     {
         // Before the handle exists, the monitor under the cursor stands in for the window's
         // monitor.
-        var parent = IsHandleCreated
+        var monitor = IsHandleCreated
             ? Screen.FromHandle(Handle)
             : Screen.FromPoint(Cursor.Position);
-        var area = parent.WorkingArea;
+        var area = monitor.WorkingArea;
 
         // Cap the frame at ~94 % of the work area while keeping the artwork's aspect.
         float dpi;
