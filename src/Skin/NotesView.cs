@@ -137,7 +137,7 @@ internal sealed class NotesView : SkinControl
             _top = MaxTop;
             ComputeGeometry();
         }
-        base.Invalidate();
+        Invalidate();
     }
 
     public void CopyAll()
@@ -164,11 +164,11 @@ internal sealed class NotesView : SkinControl
         // All sizes are design pixels times the scale; at scale 1 the strip is 35 wide, caps 40
         // and 44 tall.
         int w = Math.Max(10, (int)Math.Round(35f * _scale));
-        int sbL = base.Width - w;
+        int sbL = Width - w;
         int btnTop = (int)Math.Round(40f * _scale);
         int btnBot = (int)Math.Round(44f * _scale);
         _sbUp = new Rectangle(sbL, 0, w, btnTop);
-        _sbDown = new Rectangle(sbL, base.Height - btnBot, w, btnBot);
+        _sbDown = new Rectangle(sbL, Height - btnBot, w, btnBot);
         // Track height is never negative even when the caps overlap on a very short control.
         _sbTrack = Rectangle.FromLTRB(sbL, _sbUp.Bottom, sbL + w, Math.Max(_sbUp.Bottom, _sbDown.Top));
         int pad = (int)Math.Round(30f * _scale);
@@ -176,7 +176,7 @@ internal sealed class NotesView : SkinControl
         int padBot = (int)Math.Round(16f * _scale);
         int padEnd = (int)Math.Round(14f * _scale);
         _textRect = Rectangle.FromLTRB(pad, padT, Math.Max(pad + 10, sbL - padBot),
-            Math.Max(padT + 10, base.Height - padEnd));
+            Math.Max(padT + 10, Height - padEnd));
         // Columns derive from the text rect, so any resize or rescale can change wrapping.
         _cols = Math.Max(10, (int)(_textRect.Width / _charW));
         int thumbW = (int)Math.Round(28f * _scale);
@@ -310,7 +310,7 @@ internal sealed class NotesView : SkinControl
         if (top == _top) return;
         _top = top;
         ComputeGeometry();
-        base.Invalidate();
+        Invalidate();
     }
 
     private void ScrollBy(int delta) => ScrollTo(_top + delta);
@@ -331,7 +331,7 @@ internal sealed class NotesView : SkinControl
     {
         // First repeat waits 400 ms (set on mouse down); later ticks every 50.
         _repeat.Interval = 50;
-        var p = base.PointToClient(Cursor.Position);
+        var p = PointToClient(Cursor.Position);
         switch (_held)
         {
             case Part.Up: ScrollBy(-1); break;
@@ -381,7 +381,7 @@ internal sealed class NotesView : SkinControl
         if (hot != _hot)
         {
             _hot = hot;
-            Invalidate(Rectangle.FromLTRB(_sbUp.Left, 0, base.Width, base.Height));
+            Invalidate(Rectangle.FromLTRB(_sbUp.Left, 0, Width, Height));
         }
     }
 
@@ -389,13 +389,13 @@ internal sealed class NotesView : SkinControl
     {
         base.OnMouseUp(e);
         _repeat.Stop();
-        if (_held != Part.None) { _held = Part.None; base.Invalidate(); }
+        if (_held != Part.None) { _held = Part.None; Invalidate(); }
     }
 
     protected override void OnMouseLeave(EventArgs e)
     {
         base.OnMouseLeave(e);
-        if (_hot != Part.None) { _hot = Part.None; base.Invalidate(); }
+        if (_hot != Part.None) { _hot = Part.None; Invalidate(); }
     }
 
     protected override void OnMouseCaptureChanged(EventArgs e)
