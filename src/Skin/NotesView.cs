@@ -173,10 +173,10 @@ internal sealed class NotesView : SkinControl
         _sbTrack = Rectangle.FromLTRB(sbL, _sbUp.Bottom, sbL + w, Math.Max(_sbUp.Bottom, _sbDown.Top));
         int pad = (int)Math.Round(30f * _scale);
         int padT = (int)Math.Round(20f * _scale);
-        int padBot = (int)Math.Round(16f * _scale);
-        int padEnd = (int)Math.Round(14f * _scale);
-        _textRect = Rectangle.FromLTRB(pad, padT, Math.Max(pad + 10, sbL - padBot),
-            Math.Max(padT + 10, Height - padEnd));
+        int padRight = (int)Math.Round(16f * _scale);
+        int padBottom = (int)Math.Round(14f * _scale);
+        _textRect = Rectangle.FromLTRB(pad, padT, Math.Max(pad + 10, sbL - padRight),
+            Math.Max(padT + 10, Height - padBottom));
         // Columns derive from the text rect, so any resize or rescale can change wrapping.
         _cols = Math.Max(10, (int)(_textRect.Width / _charW));
         int thumbW = (int)Math.Round(28f * _scale);
